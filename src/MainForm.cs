@@ -39,7 +39,7 @@ namespace LANTETIA.PrimaUpdater {
   /// <summary>
   /// The previous selection is captured before Items.Clear(), which drops it.
   /// </summary>
-  void RefreshPorts(){ var previous=ports.SelectedItem is PortChoice c?c.Port:null; ports.Items.Clear(); var details=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+  void RefreshPorts(){ var previous=ports.SelectedItem is PortChoice p?p.Port:null; ports.Items.Clear(); var details=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
    // WMI supplies friendly names such as "USB Serial (COM3)". The text between the last "(" of
    // "(COM" and the last ")" becomes the key, here "COM3". Any WMI failure is swallowed, so the
    // list falls back to bare port names.
