@@ -104,13 +104,13 @@ namespace LANTETIA.PrimaUpdater {
    string path=Path.Combine(workDirectory,executable); AppendLog("> "+executable+" "+HidePaths(arguments));
    var startInfo=new ProcessStartInfo{FileName=path,Arguments=arguments,WorkingDirectory=workDirectory,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
    var process=new Process{StartInfo=startInfo,EnableRaisingEvents=true};
-   DataReceivedEventHandler output=null,error=null; output=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);}; error=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);}; process.OutputDataReceived+=output; process.ErrorDataReceived+=error;
+   process.OutputDataReceived+=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);}; process.ErrorDataReceived+=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);};
    // Exited completes the task with the exit code. If reading ExitCode throws, the awaiting caller
    // sees that exception instead of hanging.
    var completion=new TaskCompletionSource<int>(); process.Exited+=delegate{try{completion.TrySetResult(process.ExitCode);}catch(Exception ex){completion.TrySetException(ex);}};
    // The parameterless WaitForExit also waits for the redirected output handlers to drain, so the
    // last esptool lines reach the log before the code is returned.
-   try{if(!process.Start())throw new InvalidOperationException("Could not start "+executable+".");process.BeginOutputReadLine();process.BeginErrorReadLine();int code=await completion.Task;process.WaitForExit();return code;}finally{if(process!=null)process.Dispose();}
+   try{if(!process.Start())throw new InvalidOperationException("Could not start "+executable+".");process.BeginOutputReadLine();process.BeginErrorReadLine();int code=await completion.Task;process.WaitForExit();return code;}finally{process.Dispose();}
   }
   /// <summary>
   /// Output events arrive on worker threads, so they are marshalled to the UI thread. Lines
