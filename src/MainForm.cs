@@ -104,7 +104,7 @@ namespace LANTETIA.PrimaUpdater {
    string path=Path.Combine(workDirectory,executable); AppendLog("> "+executable+" "+HidePaths(arguments));
    var startInfo=new ProcessStartInfo{FileName=path,Arguments=arguments,WorkingDirectory=workDirectory,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
    var process=new Process{StartInfo=startInfo,EnableRaisingEvents=true};
-   process.OutputDataReceived+=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);}; process.ErrorDataReceived+=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);};
+   DataReceivedEventHandler toLog=(_,e)=>{if(e.Data!=null)AppendLogSafe(e.Data);}; process.OutputDataReceived+=toLog; process.ErrorDataReceived+=toLog;
    // Exited completes the task with the exit code. If reading ExitCode throws, the awaiting caller
    // sees that exception instead of hanging.
    var completion=new TaskCompletionSource<int>(); process.Exited+=delegate{try{completion.TrySetResult(process.ExitCode);}catch(Exception ex){completion.TrySetException(ex);}};
